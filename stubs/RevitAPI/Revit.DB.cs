@@ -5,10 +5,11 @@
  * view, placing a viewport or schedule and copying annotations add real elements, so what the
  * add-in makes can be read back. Its rules, kept small: sheet numbers are unique, view names are
  * unique within a view type (sheets aside), a view other than a legend sits on one sheet at most,
- * and placeholder sheets hold no views. Elements have no geometry, so Regenerate has nothing to
- * recompute and get_BoundingBox gives null. RollBack removes the elements made since Start but does
- * not undo edits of older ones. Public constructors and setters that Revit lacks are here only to
- * build a document.
+ * and placeholder sheets hold no views. A new sheet gets, empty, the parameters of the first sheet,
+ * as project parameters bound to sheets would give it. Elements have no geometry, so Regenerate
+ * has nothing to recompute and get_BoundingBox gives null. RollBack removes the elements made since
+ * Start but does not undo edits of older ones. Public constructors and setters that Revit lacks
+ * are here only to build a document.
  */
 using System;
 using System.Collections;
@@ -190,6 +191,15 @@ namespace Autodesk.Revit.DB
 
         internal Parameter Copy() => new Parameter(Id, Definition.Name, _value) { IsReadOnly = IsReadOnly };
 
+        internal Parameter CopyEmpty()
+        {
+            object empty = StorageType == StorageType.Double ? 0.0
+                : StorageType == StorageType.Integer ? 0
+                : StorageType == StorageType.ElementId ? ElementId.InvalidElementId
+                : (object)null;
+            return new Parameter(Id, Definition.Name, empty) { IsReadOnly = IsReadOnly };
+        }
+
         private bool SetValue(object value, StorageType storageType)
         {
             if (IsReadOnly || storageType != StorageType)
@@ -349,6 +359,11 @@ namespace Autodesk.Revit.DB
             }
 
             _sheetNumber = number.ToString(CultureInfo.InvariantCulture);
+            ViewSheet firstSheet = document.Elements.OfType<ViewSheet>().FirstOrDefault(sheet => sheet != this);
+            if (firstSheet != null)
+            {
+                Parameters.AddRange(firstSheet.Parameters.Select(parameter => parameter.CopyEmpty()));
+            }
         }
 
         public bool IsPlaceholder { get; }
