@@ -1342,11 +1342,11 @@ namespace CopySheets
             {
                 try
                 {
-                    // Dependent duplication is tried first. When the view refuses it, plain
+                    // Duplication with detailing is tried first. When the view refuses it, plain
                     // Duplicate is checked next, and if that is refused as well the view is
                     // reported as not duplicable.
-                    var duplicateOption = CanViewBeDuplicated(sourceView, ViewDuplicateOption.AsDependent)
-                        ? ViewDuplicateOption.AsDependent
+                    var duplicateOption = CanViewBeDuplicated(sourceView, ViewDuplicateOption.WithDetailing)
+                        ? ViewDuplicateOption.WithDetailing
                         : ViewDuplicateOption.Duplicate;
 
                     if (!CanViewBeDuplicated(sourceView, duplicateOption))

@@ -3,7 +3,8 @@
  * in-memory model with the members the add-in calls, written from its calls. A Document holds
  * elements with ids, categories, owner views, types and parameters. Creating a sheet, duplicating a
  * view, placing a viewport or schedule and copying annotations add real elements, so what the
- * add-in makes can be read back. Its rules, kept small: sheet numbers are unique, view names are
+ * add-in makes can be read back. Only a duplicate with detailing gets copies of the elements that
+ * the source view owns. Its rules, kept small: sheet numbers are unique, view names are
  * unique within a view type (sheets aside), a view other than a legend sits on one sheet at most,
  * and placeholder sheets hold no views. A new sheet gets, empty, the parameters of the first sheet,
  * as project parameters bound to sheets would give it. Elements have no geometry, so Regenerate
@@ -56,7 +57,7 @@ namespace Autodesk.Revit.DB
     public enum ViewDuplicateOption
     {
         Duplicate,
-        AsDependent
+        WithDetailing
     }
 
     public enum ViewportRotation
@@ -281,7 +282,6 @@ namespace Autodesk.Revit.DB
     public class View : Element
     {
         private string _name;
-        private ElementId _primaryViewId = ElementId.InvalidElementId;
 
         public View(Document document, ViewType viewType, string name) : base(document)
         {
@@ -307,21 +307,12 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public ElementId GetPrimaryViewId() => _primaryViewId;
-
         /// <summary>
-        /// Sheets and rendering views can't be duplicated. Only plans and sections that are not
-        /// dependent themselves can get dependent views.
+        /// Sheets and rendering views can't be duplicated, in either way.
         /// </summary>
         public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption)
         {
-            if (ViewType == ViewType.DrawingSheet || ViewType == ViewType.Rendering)
-            {
-                return false;
-            }
-
-            return duplicateOption != ViewDuplicateOption.AsDependent
-                || ((ViewType == ViewType.FloorPlan || ViewType == ViewType.Section) && _primaryViewId.Equals(ElementId.InvalidElementId));
+            return ViewType != ViewType.DrawingSheet && ViewType != ViewType.Rendering;
         }
 
         public ElementId Duplicate(ViewDuplicateOption duplicateOption)
@@ -333,7 +324,14 @@ namespace Autodesk.Revit.DB
 
             var copy = (View)CopyTo(ElementId.InvalidElementId);
             copy._name = Name + " Copy " + copy.Id;
-            copy._primaryViewId = duplicateOption == ViewDuplicateOption.AsDependent ? Id : ElementId.InvalidElementId;
+            if (duplicateOption == ViewDuplicateOption.WithDetailing)
+            {
+                foreach (Element element in Document.Elements.Where(element => element.OwnerViewId.Equals(Id)).ToList())
+                {
+                    element.CopyTo(copy.Id);
+                }
+            }
+
             return copy.Id;
         }
     }

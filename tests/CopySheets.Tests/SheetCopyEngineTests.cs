@@ -14,9 +14,9 @@ namespace CopySheets.Tests
         private readonly View _plan;
 
         /// <summary>
-        /// A1 holds a plan, a drafting view, a rendering, a legend, a schedule, a title block
-        /// revision schedule, a text note and a generic annotation; A2 holds the same legend; P1 is
-        /// a placeholder. The number "A1 копия 1" is taken already.
+        /// A1 holds a plan with a text note, a drafting view, a rendering, a legend with a
+        /// component, a schedule, a title block revision schedule, a text note and a generic
+        /// annotation; A2 holds the same legend; P1 is a placeholder. The number "A1 копия 1" is taken already.
         /// </summary>
         public SheetCopyEngineTests()
         {
@@ -45,6 +45,8 @@ namespace CopySheets.Tests
             Viewport.Create(_doc, _first.Id, new View(_doc, ViewType.Rendering, "Визуализация").Id, XYZ.Zero);
             Viewport.Create(_doc, _first.Id, legend.Id, XYZ.Zero);
             Viewport.Create(_doc, _second.Id, legend.Id, XYZ.Zero);
+            new Element(_doc, BuiltInCategory.OST_TextNotes, _plan.Id);
+            new Element(_doc, BuiltInCategory.OST_GenericAnnotation, legend.Id);
 
             ScheduleSheetInstance.Create(_doc, _first.Id, new ViewSchedule(_doc, "Ведомость").Id, new XYZ(3, 4, 0));
             ScheduleSheetInstance.Create(_doc, _first.Id, new ViewSchedule(_doc, "Изменения").Id, XYZ.Zero).IsTitleblockRevisionSchedule = true;
@@ -112,15 +114,15 @@ namespace CopySheets.Tests
             List<Viewport> viewports = On<Viewport>(copy);
             Viewport plan = viewports.Single(viewport => ViewOf(viewport).ViewType == ViewType.FloorPlan);
             Assert.Equal("План 1 копия 1", ViewOf(plan).Name);
-            Assert.Equal(_plan.Id, ViewOf(plan).GetPrimaryViewId());
+            Assert.Single(new FilteredElementCollector(_doc, plan.ViewId).ToElements());
             Assert.Equal(1, plan.GetBoxCenter().X);
             Assert.Equal(ViewportRotation.Clockwise, plan.Rotation);
             Viewport drafting = viewports.Single(viewport => ViewOf(viewport).ViewType == ViewType.DraftingView);
             Assert.Equal("Узел копия 1", ViewOf(drafting).Name);
-            Assert.Equal(ElementId.InvalidElementId, ViewOf(drafting).GetPrimaryViewId());
             Viewport legend = viewports.Single(viewport => ViewOf(viewport).ViewType == ViewType.Legend);
             Assert.Equal("Легенда копия 1", ViewOf(legend).Name);
             Assert.Equal(legend.ViewId, On<Viewport>(Find("A2 копия 1")).Single().ViewId);
+            Assert.Single(new FilteredElementCollector(_doc, legend.ViewId).ToElements());
 
             ScheduleSheetInstance schedule = On<ScheduleSheetInstance>(copy).Single();
             Assert.Equal("Ведомость", ((View)_doc.GetElement(schedule.ScheduleId)).Name);
