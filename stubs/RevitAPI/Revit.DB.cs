@@ -326,7 +326,7 @@ namespace Autodesk.Revit.DB
             copy._name = Name + " Copy " + copy.Id;
             if (duplicateOption == ViewDuplicateOption.WithDetailing)
             {
-                foreach (Element element in Document.Elements.Where(element => element.OwnerViewId.Equals(Id)).ToList())
+                foreach (Element element in new FilteredElementCollector(Document, Id).ToElements())
                 {
                     element.CopyTo(copy.Id);
                 }

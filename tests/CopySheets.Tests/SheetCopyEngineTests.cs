@@ -16,7 +16,8 @@ namespace CopySheets.Tests
         /// <summary>
         /// A1 holds a plan with a text note, a drafting view, a rendering, a legend with a
         /// component, a schedule, a title block revision schedule, a text note and a generic
-        /// annotation; A2 holds the same legend; P1 is a placeholder. The number "A1 копия 1" is taken already.
+        /// annotation; A2 holds the same legend; P1 is a placeholder. The number "A1 копия 1" is
+        /// taken already.
         /// </summary>
         public SheetCopyEngineTests()
         {
@@ -75,9 +76,9 @@ namespace CopySheets.Tests
             return new FilteredElementCollector(_doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Single(sheet => sheet.SheetNumber == number);
         }
 
-        private List<T> On<T>(ViewSheet sheet)
+        private List<T> On<T>(View view)
         {
-            return new FilteredElementCollector(_doc, sheet.Id).OfClass(typeof(T)).Cast<T>().ToList();
+            return new FilteredElementCollector(_doc, view.Id).OfClass(typeof(T)).Cast<T>().ToList();
         }
 
         private View ViewOf(Viewport viewport)
@@ -114,7 +115,7 @@ namespace CopySheets.Tests
             List<Viewport> viewports = On<Viewport>(copy);
             Viewport plan = viewports.Single(viewport => ViewOf(viewport).ViewType == ViewType.FloorPlan);
             Assert.Equal("План 1 копия 1", ViewOf(plan).Name);
-            Assert.Single(new FilteredElementCollector(_doc, plan.ViewId).ToElements());
+            Assert.Single(On<Element>(ViewOf(plan)));
             Assert.Equal(1, plan.GetBoxCenter().X);
             Assert.Equal(ViewportRotation.Clockwise, plan.Rotation);
             Viewport drafting = viewports.Single(viewport => ViewOf(viewport).ViewType == ViewType.DraftingView);
@@ -122,7 +123,7 @@ namespace CopySheets.Tests
             Viewport legend = viewports.Single(viewport => ViewOf(viewport).ViewType == ViewType.Legend);
             Assert.Equal("Легенда копия 1", ViewOf(legend).Name);
             Assert.Equal(legend.ViewId, On<Viewport>(Find("A2 копия 1")).Single().ViewId);
-            Assert.Single(new FilteredElementCollector(_doc, legend.ViewId).ToElements());
+            Assert.Single(On<Element>(ViewOf(legend)));
 
             ScheduleSheetInstance schedule = On<ScheduleSheetInstance>(copy).Single();
             Assert.Equal("Ведомость", ((View)_doc.GetElement(schedule.ScheduleId)).Name);
