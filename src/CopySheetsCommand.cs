@@ -342,14 +342,14 @@ namespace CopySheets
 
                 // A DockPanel fills the remaining space with its last child. The bottom buttons
                 // are therefore added before the content grid so the grid takes what is left.
-                var root2 = new DockPanel
+                var rootPanel = new DockPanel
                 {
                     Margin = new Thickness(16)
                 };
 
                 StackPanel bottomButtons = CreateBottomButtons();
                 DockPanel.SetDock(bottomButtons, Dock.Bottom);
-                root2.Children.Add(bottomButtons);
+                rootPanel.Children.Add(bottomButtons);
 
                 // Three columns: the tree takes all spare width, a fixed 16-unit gap, then a fixed
                 // 280-unit options panel.
@@ -357,7 +357,7 @@ namespace CopySheets
                 content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
                 content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) });
-                root2.Children.Add(content);
+                rootPanel.Children.Add(content);
 
                 var left = new DockPanel();
                 Grid.SetColumn(left, 0);
@@ -466,7 +466,7 @@ namespace CopySheets
                     Margin = new Thickness(0, 12, 0, 0)
                 });
 
-                Content = root2;
+                Content = rootPanel;
                 // The tree is filled before this point, so group headers can be derived from the
                 // pre-ticked sheets and the counter shows the initial selection.
                 UpdateAllGroupCheckStates();
