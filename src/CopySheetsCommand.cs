@@ -717,9 +717,8 @@ namespace CopySheets
                 foreach (object child in item.Items)
                 {
                     var childItem = child as TreeViewItem;
-                    if ((childItem?.Header as CheckBox) != null)
+                    if (childItem?.Header is CheckBox childHeader)
                     {
-                        var childHeader = (CheckBox)childItem.Header;
                         childHeader.IsChecked = isChecked;
                         if (childHeader.Tag is TreeViewItem)
                         {
